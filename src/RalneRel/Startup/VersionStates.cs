@@ -1,0 +1,10 @@
+namespace CalriZo.GalsaTra.Updater
+{
+    public enum VersionStates
+    {
+        Error,
+        NeedFirstInstall,
+        NeedUpdate,
+        Newest
+    }
+}
