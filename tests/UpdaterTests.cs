@@ -122,6 +122,67 @@ namespace CalriZo.GalsaTra.Updater.Tests
         }
 
         [Fact]
+        public void UpdateDownloadsNewAndChangedFilesAndDeletesRemovedOnes() {
+            var build = ReadyForUpdate();
+            GetStates(build);
+            var arrived = 0;
+            build.OnSingleFileComplete = (length, path) => arrived++;
+
+            Assert.Equal("complete", Update(build));
+
+            Assert.Equal("four", File.ReadAllText(LocalFile("d.txt")));
+            Assert.Equal("new two", File.ReadAllText(LocalFile("sub/b.txt")));
+            Assert.False(File.Exists(LocalFile("c.txt")));
+            Assert.Equal(2, arrived);
+            var local = BuildVersion.Version.CreateFromJson(File.ReadAllText(LocalFile("Version.data")));
+            Assert.Equal(Md5("new two"), local.FileStructures.Single(file => file.Path == ManifestPath("sub/b.txt")).Md5);
+            Assert.Equal(Md5("four"), local.FileStructures.Single(file => file.Path == ManifestPath("d.txt")).Md5);
+        }
+
+        [Fact]
+        public void AFailedDownloadIsReportedAndALaterUpdateStillCompletes() {
+            var build = ReadyForUpdate();
+            GetStates(build);
+            File.Move(ServerFile("d.txt"), ServerFile("d.hidden"));
+
+            Assert.StartsWith("fail", Update(build));
+
+            File.Move(ServerFile("d.hidden"), ServerFile("d.txt"));
+            build.GetNewDiff();
+            Assert.Equal("complete", Update(build));
+            Assert.Equal("four", File.ReadAllText(LocalFile("d.txt")));
+        }
+
+        [Fact]
+        public async Task TheStartInstallsAndVerifiesAndCheckMd5FindsAnAlteredFile() {
+            Publish("1", "0", "0", ("a.txt", "one"), ("sub/b.txt", "two"));
+
+            Assert.Equal(0, await Task.Run(() => Program.Main(new[] { RemotePath })).WaitAsync(Timeout));
+            Assert.Equal(File.ReadAllText(ServerFile("Version.data")), File.ReadAllText(LocalFile("Version.data")));
+
+            var build = new BuildVersion(RemotePath);
+            Assert.False(build.CheckUpdate());
+            Assert.Equal(VersionStates.Newest, build.VersionState);
+            File.WriteAllText(LocalFile("sub/b.txt"), "altered");
+            Assert.False(Wait<bool>(done => build.OnCheckMd5Complete = done, build.CheckMd5));
+            Assert.Equal(new[] { ManifestPath("sub/b.txt") }, build.GetDiffPath());
+        }
+
+        [Fact]
+        public void ANewMajorVersionRescansTheLocalFiles() {
+            Publish("2", "0", "0", ("a.txt", "one"));
+            Install("1", "0", "0", ("a.txt", "one"));
+            File.WriteAllText(LocalFile("e.txt"), "not in the old manifest");
+            var build = new BuildVersion(RemotePath);
+
+            Assert.True(build.CheckUpdate());
+
+            var diff = GetStates(build);
+            Assert.Empty(diff.AddFileList);
+            Assert.Equal(new[] { ManifestPath("e.txt") }, diff.DelFileList);
+        }
+
+        [Fact]
         public void LogLevelTwoWritesEveryLogLineToLogTxt() {
             var line = "log line " + _name;
 

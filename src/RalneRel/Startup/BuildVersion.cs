@@ -307,7 +307,7 @@ namespace CalriZo.GalsaTra.Updater
             var remoteFilePaths = new List<string>(needUpdateFiles.Count);
             var localFilePaths = new List<string>(needUpdateFiles.Count);
             for (int i = 0; i < needUpdateFiles.Count; i++) {
-                var start = needUpdateFiles[i].StartsWith("\\", StringComparison.Ordinal) ?
+                var start = needUpdateFiles[i].StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ?
                     needUpdateFiles[i].Remove(0, 1) : needUpdateFiles[i];
                 var r_path = string.Format("{0}{1}", _remotePath, start);
                 var l_path = Path.Combine(_localDir.FullName, start);
@@ -327,6 +327,7 @@ namespace CalriZo.GalsaTra.Updater
         }
 
         public void DownLoad(IList<string> remoteFilePaths, IList<string> localFilePaths, List<string> needUpdateFiles) {
+            OssUtil.Instance.Start();
             OssUtil.Instance.DownloadMultipleFiles(remoteFilePaths, localFilePaths, needUpdateFiles, transferredBytes=> {
                 DownLoadPercent?.Invoke(transferredBytes);
             },
@@ -334,7 +335,7 @@ namespace CalriZo.GalsaTra.Updater
                 int successDeletedFilesCount = 0;
                 for (int i = 0; i < _diffStructure.DelFileList.Count; i++) {
                     var delFile = _diffStructure.DelFileList[i];
-                    var start = delFile.StartsWith("\\", StringComparison.Ordinal) ? delFile.Remove(0, 1) : delFile;
+                    var start = delFile.StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ? delFile.Remove(0, 1) : delFile;
                     var fullPath = Path.Combine(_localDir.FullName, start);
                     try {
                         File.Delete(fullPath);

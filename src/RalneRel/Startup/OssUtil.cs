@@ -125,7 +125,7 @@ namespace CalriZo.GalsaTra.Updater
             if (remoteObjectPath.StartsWith("\\"))
                 remoteObjectPath = remoteObjectPath.Remove(0, 1);
             remoteObjectPath = remoteObjectPath.Replace("\\", "/");
-            localFilePath = localFilePath.Replace("/", "\\");
+            localFilePath = localFilePath.Replace('/', Path.DirectorySeparatorChar);
             var url = _url + remoteObjectPath;
             int tryTimes = 0;
             int exceptionTimes = 0;
@@ -223,8 +223,8 @@ namespace CalriZo.GalsaTra.Updater
                 }, bytes => {
                     onSingleFileComplete?.Invoke(needUpdateFiles[i]);
                 }, e => {
-                    onFailed?.Invoke(string.Format("Error occured while download: {0}, error msg: {1}",remoteFilePathes[i],e));
                     _downLoadFailed = true;
+                    onFailed?.Invoke(string.Format("Error occured while download: {0}, error msg: {1}",remoteFilePathes[i],e));
                 });
             }
             if (_downLoadFailed) return;
