@@ -50,18 +50,18 @@ namespace CalriZo.GalsaTra.Updater
             }
 
             public bool NeedUpdate(Version otherVersionObj) {
-                bool major = MajorVersion.Equals(otherVersionObj.MajorVersion, StringComparison.OrdinalIgnoreCase);
-                bool minor = MinorVersion.Equals(otherVersionObj.MinorVersion, StringComparison.OrdinalIgnoreCase);
-                bool revise = ReviseVersion.Equals(otherVersionObj.ReviseVersion, StringComparison.OrdinalIgnoreCase);
-                return !(major && minor) || !revise;
+                bool sameMajor = MajorVersion.Equals(otherVersionObj.MajorVersion, StringComparison.OrdinalIgnoreCase);
+                bool sameMinor = MinorVersion.Equals(otherVersionObj.MinorVersion, StringComparison.OrdinalIgnoreCase);
+                bool sameRevise = ReviseVersion.Equals(otherVersionObj.ReviseVersion, StringComparison.OrdinalIgnoreCase);
+                return !(sameMajor && sameMinor) || !sameRevise;
             }
 
             public bool IsNoVersion() {
                 return MajorVersion.Equals(NO_VERSION_KEY, StringComparison.OrdinalIgnoreCase);
             }
 
-            public void UpdateVersionFile(string path, ref long length, Version version) {
-                var curFileStructure = Array.Find(version.FileStructures, val => val.Path.Equals(path));
+            public void UpdateVersionFile(string path, ref long length, Version remoteVersion) {
+                var curFileStructure = Array.Find(remoteVersion.FileStructures, val => val.Path.Equals(path));
                 length = curFileStructure.Length;
                 if (IsNoVersion()) {
                     ReleaseTime = DateTime.Now.ToString();
@@ -144,8 +144,8 @@ namespace CalriZo.GalsaTra.Updater
         }
 
         private string ConvertToLocalPath(string dataPath, string remotePath) {
-            var path1 = remotePath.EndsWith("/", StringComparison.Ordinal) ? remotePath.Remove(remotePath.Length - 1, 1) : remotePath;
-            var name = path1.Substring(path1.LastIndexOf("/")+1);
+            var trimmedPath = remotePath.EndsWith("/", StringComparison.Ordinal) ? remotePath.Remove(remotePath.Length - 1, 1) : remotePath;
+            var name = trimmedPath.Substring(trimmedPath.LastIndexOf("/")+1);
             var fullName = Path.Combine(dataPath, name);
             return fullName;
         }
@@ -227,10 +227,10 @@ namespace CalriZo.GalsaTra.Updater
             }
 
             ActionState = ActionStates.MakingDiffStructure;            
-            FileStructure[] arrayList = null;
-            if (_localVersion != null) arrayList = _localVersion.FileStructures;
-            if (arrayList == null) arrayList = new FileStructure[0];
-            _diffStructure = MakeDiff(_remoteVersion.FileStructures, arrayList);
+            FileStructure[] localStructures = null;
+            if (_localVersion != null) localStructures = _localVersion.FileStructures;
+            if (localStructures == null) localStructures = new FileStructure[0];
+            _diffStructure = MakeDiff(_remoteVersion.FileStructures, localStructures);
             ActionState = ActionStates.IdelForUpdate;
             OnDiffStructureGotOrChanged.SafeInvoke(_diffStructure);
         }
@@ -307,12 +307,12 @@ namespace CalriZo.GalsaTra.Updater
             var remoteFilePaths = new List<string>(needUpdateFiles.Count);
             var localFilePaths = new List<string>(needUpdateFiles.Count);
             for (int i = 0; i < needUpdateFiles.Count; i++) {
-                var start = needUpdateFiles[i].StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ?
+                var relativePath = needUpdateFiles[i].StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ?
                     needUpdateFiles[i].Remove(0, 1) : needUpdateFiles[i];
-                var r_path = string.Format("{0}{1}", _remotePath, start);
-                var l_path = Path.Combine(_localDir.FullName, start);
-                remoteFilePaths.Add(r_path);
-                localFilePaths.Add(l_path);
+                var remoteFilePath = string.Format("{0}{1}", _remotePath, relativePath);
+                var localFilePath = Path.Combine(_localDir.FullName, relativePath);
+                remoteFilePaths.Add(remoteFilePath);
+                localFilePaths.Add(localFilePath);
             }
 
             if (!(remoteFilePaths.Count > 0)) {
@@ -335,8 +335,8 @@ namespace CalriZo.GalsaTra.Updater
                 int successDeletedFilesCount = 0;
                 for (int i = 0; i < _diffStructure.DelFileList.Count; i++) {
                     var delFile = _diffStructure.DelFileList[i];
-                    var start = delFile.StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ? delFile.Remove(0, 1) : delFile;
-                    var fullPath = Path.Combine(_localDir.FullName, start);
+                    var relativePath = delFile.StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ? delFile.Remove(0, 1) : delFile;
+                    var fullPath = Path.Combine(_localDir.FullName, relativePath);
                     try {
                         File.Delete(fullPath);
                         successDeletedFilesCount += 1;
@@ -407,10 +407,10 @@ namespace CalriZo.GalsaTra.Updater
         private Thread _thread;
         public static Version GenerateVersionFromDirectory(string dirPath) {
             var versionObj = new Version();
-            var realtivePath = Directory.GetFiles(dirPath, "*", SearchOption.AllDirectories);
-            var fileStructures = new List<FileStructure>(realtivePath.Length);
-            for (int i = 0; i < realtivePath.Length; i++) {
-                var path = realtivePath[i];
+            var filePaths = Directory.GetFiles(dirPath, "*", SearchOption.AllDirectories);
+            var fileStructures = new List<FileStructure>(filePaths.Length);
+            for (int i = 0; i < filePaths.Length; i++) {
+                var path = filePaths[i];
                 if (path.EndsWith("Version.data", StringComparison.OrdinalIgnoreCase)) continue;
                 var structure = new FileStructure
                 {
@@ -431,14 +431,14 @@ namespace CalriZo.GalsaTra.Updater
             try {
                 FileStream file = new FileStream(fileName, System.IO.FileMode.Open);
                 MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
+                byte[] hashBytes = md5.ComputeHash(file);
                 file.Close();
                 file.Dispose();
 
                 var sb = new System.Text.StringBuilder();
 
-                for (int i = 0; i < retVal.Length; i++) {
-                    sb.Append(retVal[i].ToString("x2"));
+                for (int i = 0; i < hashBytes.Length; i++) {
+                    sb.Append(hashBytes[i].ToString("x2"));
                 }
                 return sb.ToString();
             } catch (Exception ex) {

@@ -10,8 +10,8 @@ namespace CalriZo.GalsaTra.Updater {
         private static FileInfo LogFile {
             get {
                 if (__logFile != null) return __logFile;
-                var file = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-                __logFile = new FileInfo(Path.Combine(file, "log.txt"));
+                var baseDirectory = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
+                __logFile = new FileInfo(Path.Combine(baseDirectory, "log.txt"));
                 return __logFile;
             }
         }
