@@ -30,7 +30,7 @@ namespace CalriZo.GalsaTra.Updater
 
             public static Version CreateFromJson(string json) {
                 try {
-                    Version versionObj = Newtonsoft.Json.JsonConvert.DeserializeObject<Version>(json);
+                    Version versionObj = JsonConvert.DeserializeObject<Version>(json);
                     if (versionObj == null) {
                         versionObj = CreateNoVersion();
                         Console.WriteLine("Deserialize version file encontered some strange things....");
@@ -38,7 +38,7 @@ namespace CalriZo.GalsaTra.Updater
                     return versionObj;
                 } catch (Exception e) {
                     Console.WriteLine("Deserialize version file failed with error : {0}", e.Message);
-                    return new Version(NO_VERSION_KEY,NO_VERSION_KEY, NO_VERSION_KEY);
+                    return CreateNoVersion();
                 }
             }
             public Version() { }
@@ -96,7 +96,7 @@ namespace CalriZo.GalsaTra.Updater
             public long Length;
         }
 
-            public Action<VersionStates, Version, Version> OnVersionStateGotOrChaned;
+        public Action<VersionStates, Version, Version> OnVersionStateGotOrChaned;
 
         public Action<DiffStructure> OnDiffStructureGotOrChanged;
 
@@ -146,8 +146,7 @@ namespace CalriZo.GalsaTra.Updater
         private string ConvertToLocalPath(string dataPath, string remotePath) {
             var trimmedPath = remotePath.EndsWith("/", StringComparison.Ordinal) ? remotePath.Remove(remotePath.Length - 1, 1) : remotePath;
             var name = trimmedPath.Substring(trimmedPath.LastIndexOf("/")+1);
-            var fullName = Path.Combine(dataPath, name);
-            return fullName;
+            return Path.Combine(dataPath, name);
         }
         public bool CheckUpdate()
         {
@@ -280,14 +279,13 @@ namespace CalriZo.GalsaTra.Updater
                 removeFiles.Add(flag.Key.Path);
             }
 
-            var diffStrut = new DiffStructure
+            return new DiffStructure
             {
                 NeadUpdateBytes = needUpdateBytes,
                 AddFileList = newAddFiles,
                 ModFileList = updateFiles,
                 DelFileList = removeFiles
             };
-            return diffStrut;
         }
 
         #endregion
@@ -315,7 +313,7 @@ namespace CalriZo.GalsaTra.Updater
                 localFilePaths.Add(localFilePath);
             }
 
-            if (!(remoteFilePaths.Count > 0)) {
+            if (remoteFilePaths.Count == 0) {
                 ActionState = ActionStates.ReadyToStart;
                 OnUpdateComplete.SafeInvoke("No needed update file found.");
                 return;
@@ -397,7 +395,7 @@ namespace CalriZo.GalsaTra.Updater
 
         public void DownloadVersion()
         {
-            OssUtil.Instance.GetFileBytes($"{_remotePath}{"Version.data"}", _localVersionFile.FullName);
+            OssUtil.Instance.GetFileBytes($"{_remotePath}Version.data", _localVersionFile.FullName);
         }
 
         public List<string> GetDiffPath() {
@@ -429,13 +427,13 @@ namespace CalriZo.GalsaTra.Updater
         }
         private static string GetMD5HashFromFile(string fileName) {
             try {
-                FileStream file = new FileStream(fileName, System.IO.FileMode.Open);
+                FileStream file = new FileStream(fileName, FileMode.Open);
                 MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] hashBytes = md5.ComputeHash(file);
                 file.Close();
                 file.Dispose();
 
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
 
                 for (int i = 0; i < hashBytes.Length; i++) {
                     sb.Append(hashBytes[i].ToString("x2"));
