@@ -41,7 +41,7 @@ namespace CalriZo.GalsaTra.Updater
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (StreamReader sr = new StreamReader(response.GetResponseStream(), encoding))
                     {
                         jsonStr = sr.ReadToEnd();
                     }
@@ -90,11 +90,9 @@ namespace CalriZo.GalsaTra.Updater
                         {
                             var bufferSize = 4096;
                             byte[] data = new byte[bufferSize];
-                            int totalBytes = 0;
                             do
                             {
                                 bufferSize = reader.Read(data, 0, bufferSize);
-                                totalBytes += bufferSize;
                                 writer.Write(data, 0, bufferSize);
                             } while (bufferSize != 0);
                         }
