@@ -395,7 +395,7 @@ namespace CalriZo.GalsaTra.Updater
 
         public void DownloadVersion()
         {
-            OssUtil.Instance.GetFileBytes($"{_remotePath}Version.data", _localVersionFile.FullName);
+            OssUtil.Instance.GetFileBytes(_remoteVersionPath, _localVersionFile.FullName);
         }
 
         public List<string> GetDiffPath() {
